@@ -955,9 +955,9 @@ namespace Dratavo.Voice.Client
         [DebuggerStepThrough]
         private void HandshakeThread()
         {
-            // Starting 5 seconds ahead means the first keep-alive goes out after about 5 s, not
+            // Starting 5 seconds back means the first keep-alive goes out after about 5 s, not
             // the full 10 s interval.
-            DateTime lastHandshake = DateTime.UtcNow.AddSeconds(5);
+            DateTime lastHandshake = DateTime.UtcNow.AddSeconds(-5);
             while (!_stopHandshakeThread)
             {
                 try

@@ -1,0 +1,9 @@
+using Dratavo.SocketInterface;
+
+namespace Dratavo.Voice.Contracts
+{
+    public class AddPendingUsersNotification : Contract<AddPendingUsersNotification>
+    {
+        public int[] UserIDs { get; set; }
+    }
+}

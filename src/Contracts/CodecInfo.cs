@@ -1,0 +1,9 @@
+namespace Dratavo.Voice.Contracts
+{
+    public class CodecInfo
+    {
+        public int SampleRate { get; set; }
+
+        public int PacketMilliseconds { get; set; }
+    }
+}

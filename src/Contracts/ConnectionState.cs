@@ -1,0 +1,11 @@
+namespace Dratavo.Voice.Contracts
+{
+    public enum ConnectionState
+    {
+        Disconnected,
+        Joining,
+        Connecting,
+        Handshaking,
+        Connected
+    }
+}

@@ -1,0 +1,9 @@
+namespace Dratavo.Voice.Contracts
+{
+    public enum JoinSessionStatus
+    {
+        Success,
+        ConnectionFailed,
+        InvalidPass
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dratavo.Voice.Contracts
+{
+    public enum MultiStreamType
+    {
+        None
+    }
+}

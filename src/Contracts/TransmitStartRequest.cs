@@ -1,0 +1,8 @@
+using Dratavo.SocketInterface;
+
+namespace Dratavo.Voice.Contracts
+{
+    public class TransmitStartRequest : Contract<TransmitStartRequest>
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Dratavo.SocketInterface
+{
+    [Flags]
+    public enum ClientSocketOptions
+    {
+        EnableBroadcast = 1
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dratavo.SocketInterface
+{
+    public interface IContractDispatcher
+    {
+        void Dispatch(ISocketInterface socketInterface, Message message);
+    }
+}

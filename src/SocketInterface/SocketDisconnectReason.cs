@@ -1,0 +1,9 @@
+namespace Dratavo.SocketInterface
+{
+    public enum SocketDisconnectReason
+    {
+        FailedHandshake,
+        ConnectionLost,
+        Disposed
+    }
+}

@@ -1,0 +1,8 @@
+using Dratavo.SocketInterface;
+
+namespace Dratavo.SocketMessages
+{
+    public class Handshake : Contract<Handshake>
+    {
+    }
+}
