@@ -47,7 +47,7 @@ namespace Dratavo.SocketInterface
             BinaryPrimitives.WriteInt32LittleEndian(data.AsSpan(8), Contract<T>.MessageType);
             data[12] = (byte)(Contract<T>.IsSerialized ? 1 : 0);
             body.CopyTo(data, HeaderSize);
-            return new Message(new MessageHeader(clientId, Contract<T>.MessageType), data);
+            return FromFrame(data);
         }
 
         /// <summary>
