@@ -246,7 +246,7 @@ namespace Dratavo.Voice.Client
             SendPacket(new Handshake());
         }
 
-        private void OnHandshake(ISocketInterface ISocketInterface, Handshake handshake)
+        private void OnHandshake(ISocketInterface socket, Handshake handshake)
         {
             //If a handshake was sent out, calculate the Ping.
             //This will not be set unless a handshake was actually sent
@@ -281,7 +281,7 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnChatMessageNotification(ISocketInterface ISocketInterface, ChatMessageNotification chatMessageNotification)
+        private void OnChatMessageNotification(ISocketInterface socket, ChatMessageNotification chatMessageNotification)
         {
             if (ChatMessageReceived != null)
             {
@@ -289,7 +289,7 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnChatMessageResponse(ISocketInterface ISocketInterface, ChatMessageResponse chatMessageResponse)
+        private void OnChatMessageResponse(ISocketInterface socket, ChatMessageResponse chatMessageResponse)
         {
             if (ChatMessageResponse != null)
             {
@@ -297,7 +297,7 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnFailover(ISocketInterface ISocketInterface, FailoverNotification failoverNotification)
+        private void OnFailover(ISocketInterface socket, FailoverNotification failoverNotification)
         {
             Logger.Info("Received failover command from voice host. Failover to host '" + failoverNotification.HostName + "' with IP address '" + failoverNotification.IPAddress + "' and port '" + failoverNotification.Port + "'");
 
@@ -307,7 +307,7 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnTransmitStart(ISocketInterface ISocketInterface, TransmitStartNotification notification)
+        private void OnTransmitStart(ISocketInterface socket, TransmitStartNotification notification)
         {
             if (UserStartTransmission != null)
             {
@@ -315,7 +315,7 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnTransmitEnd(ISocketInterface ISocketInterface, TransmitEndNotification notification)
+        private void OnTransmitEnd(ISocketInterface socket, TransmitEndNotification notification)
         {
             if (UserEndTransmission != null)
             {
@@ -323,7 +323,7 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnUserUpdated(ISocketInterface ISocketInterface, UserUpdatedNotification userUpdatedNotification)
+        private void OnUserUpdated(ISocketInterface socket, UserUpdatedNotification userUpdatedNotification)
         {
             if (UserUpdated != null)
             {
@@ -331,7 +331,7 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnUserJoined(ISocketInterface ISocketInterface, UserJoinedNotification userJoinedNotification)
+        private void OnUserJoined(ISocketInterface socket, UserJoinedNotification userJoinedNotification)
         {
             if (UserJoined != null)
             {
@@ -339,7 +339,7 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnVoiceTransmission(ISocketInterface ISocketInterface, TransmitNotification voiceTransmissionResponse)
+        private void OnVoiceTransmission(ISocketInterface socket, TransmitNotification voiceTransmissionResponse)
         {
             if (VoiceTranmission != null)
             {
@@ -347,7 +347,7 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnJoinSession(ISocketInterface ISocketInterface, JoinSessionResponse joinSessionResponse)
+        private void OnJoinSession(ISocketInterface socket, JoinSessionResponse joinSessionResponse)
         {
             // The response is stored before the lock so that Join sees a non-null value once it
             // wakes. A reply that arrives after the 2 s wait is still stored, but nobody reads it.
@@ -361,7 +361,7 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnUserLeft(ISocketInterface ISocketInterface, UserLeftNotification userLeftNotification)
+        private void OnUserLeft(ISocketInterface socket, UserLeftNotification userLeftNotification)
         {
             if (UserLeft != null)
             {
@@ -385,7 +385,7 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnGetUsersResponse(ISocketInterface ISocketInterface, GetUsersResponse getUsersResponse)
+        private void OnGetUsersResponse(ISocketInterface socket, GetUsersResponse getUsersResponse)
         {
             if (UserListUpdated != null)
             {
@@ -393,7 +393,7 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnAddPendingUsersNotification(ISocketInterface ISocketInterface, AddPendingUsersNotification notification)
+        private void OnAddPendingUsersNotification(ISocketInterface socket, AddPendingUsersNotification notification)
         {
             if (AddPendingUsers != null)
             {
@@ -401,7 +401,7 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnRemovePendingUsersNotification(ISocketInterface ISocketInterface, RemovePendingUserNotification notification)
+        private void OnRemovePendingUsersNotification(ISocketInterface socket, RemovePendingUserNotification notification)
         {
             if (RemovePendingUsers != null)
             {
