@@ -339,11 +339,11 @@ namespace Dratavo.Voice.Client
             }
         }
 
-        private void OnVoiceTransmission(ISocketInterface socket, TransmitNotification voiceTransmissionResponse)
+        private void OnVoiceTransmission(ISocketInterface socket, TransmitNotification notification)
         {
             if (VoiceTranmission != null)
             {
-                VoiceTranmission(this, new EventArgs<TransmitNotification>(voiceTransmissionResponse));
+                VoiceTranmission(this, new EventArgs<TransmitNotification>(notification));
             }
         }
 
