@@ -535,7 +535,7 @@ namespace Dratavo.Voice.Client
             int headerLength = headerSize + csrcCount * 4 + extensionBytes;
 
             //Validate remaining data
-            if ((headerLength) > incomingData.Length)
+            if (headerLength > incomingData.Length)
             {
                 Logger.Warn("Not enough data in RTP packet");
                 return false;
@@ -548,7 +548,7 @@ namespace Dratavo.Voice.Client
                 headerLength += incomingData.ToUInt16BE(headerLength - 2) * 4;
             }
             //Validate remaining data
-            if ((int)(headerLength + padding) > incomingData.Length)
+            if (headerLength + padding > incomingData.Length)
             {
                 Logger.Warn("Not enough data in RTP packet");
                 return false;
@@ -838,7 +838,7 @@ namespace Dratavo.Voice.Client
             packet.SetBytesBE((ushort)(sequenceNumber & 65535), 2);
 
             //Configure timestamp
-            packet.SetBytesBE((uint)((sequenceNumber * timestampIncrement)), 4);
+            packet.SetBytesBE((uint)(sequenceNumber * timestampIncrement), 4);
 
             //Configure our SSRC as our clientid
             packet.SetBytesBE((uint)ClientID, 8);
