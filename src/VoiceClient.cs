@@ -415,9 +415,7 @@ namespace Dratavo.Voice.Client
         /// </summary>
         public void AddContractDispatcher<T>(Action<ISocketInterface, T> handler) where T : Contract<T>, new()
         {
-            int messageType = Contract<T>.MessageType;
-            IContractDispatcher contractDispatcher = new ContractDispatcher<T>(handler);
-            _contractDispatchers.Add(messageType, contractDispatcher);
+            _contractDispatchers.Add(Contract<T>.MessageType, new ContractDispatcher<T>(handler));
         }
 
         /// <summary>
@@ -777,14 +775,12 @@ namespace Dratavo.Voice.Client
 
         public void StartTransmit()
         {
-            var request = new TransmitStartRequest();
-            SendContract(request);
+            SendContract(new TransmitStartRequest());
         }
 
         public void EndTransmit()
         {
-            var request = new TransmitEndRequest();
-            SendContract(request);
+            SendContract(new TransmitEndRequest());
         }
 
         public void UpdateUser(string displayName, string avatarUrl, string ingameName, string ingameRegion)
@@ -881,8 +877,7 @@ namespace Dratavo.Voice.Client
 
         public void SendChatMessage(string body)
         {
-            var request = new ChatMessageRequest { Body = body };
-            SendContract(request);
+            SendContract(new ChatMessageRequest { Body = body });
         }
 
         public void GetUserList()
@@ -892,8 +887,7 @@ namespace Dratavo.Voice.Client
 
         public void LeaveSession()
         {
-            var request = new LeaveSessionRequest();
-            SendContract(request);
+            SendContract(new LeaveSessionRequest());
         }
 
         private void OnDisconnected(object sender, SocketDisconnectEventArgs e)
