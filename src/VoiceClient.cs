@@ -585,7 +585,7 @@ namespace Dratavo.Voice.Client
         private bool MessageFilter(byte[] incomingData)
         {
             //For messages we want to filter, compile into a larger or single message
-            if (incomingData.Length < 13)
+            if (incomingData.Length < Message.HeaderSize)
             {
                 return false;
             }
@@ -594,7 +594,7 @@ namespace Dratavo.Voice.Client
             int serializedContractSize = incomingData.ToInt32LE(4);
             // A negative size, or a size that does not add up to the full datagram, means this is
             // not a single framed contract.
-            if (serializedContractSize < 0 || 13 + serializedContractSize != incomingData.Length)
+            if (serializedContractSize < 0 || Message.HeaderSize + serializedContractSize != incomingData.Length)
             {
                 return false;
             }
